@@ -688,6 +688,10 @@ namespace BralaNex {
 	    }
 	    return null;
 	  }
+	  // Zero or negative means DefaultTimeout, as in DoXact.
+	  if ( timeoutSeconds <= 0 ) {
+	    timeoutSeconds = DefaultTimeout;
+	  }
 	//
 	// If replyMailbox is NULL, we use our own idcounter for the reply mailbox AND
 	// clean up when we're done
@@ -1081,6 +1085,12 @@ namespace BralaNex {
 	    // instead of using a closed socket.
 	    fd = null;		// let listener know we've got no socket now
 	    so.Close();
+	  }
+	  // The listener's read of the closed socket ends while the state is still DISCONNECT, so its
+	  // error is dropped and cannot tear down the connection of a later Init.
+	  Thread local_listener = listener;
+	  if ( local_listener != null  &&  local_listener != Thread.CurrentThread ) {
+	    local_listener.Join( 1000 );
 	  }
 	//
 	// CLEAN UP LISTENER-SIDE RPC HANDLE
@@ -3386,6 +3396,9 @@ string  DoXact( string destinationMailbox,
 	[Description( "re-register a Whennext/Binmsg for the next message" )]
 	public string
 	WhenmsgAgain() {
+	  lock ( whenmsg_again.SyncRoot ) {
+	    whenmsg_again[ Thread.CurrentThread ] = null;
+	  }
 	  return null;
 	}
 	/// <summary>

@@ -81,21 +81,22 @@ namespace BralaNex
 		}
 
 		/// <summary>
-		/// A negative slen means copy up to the first 0 byte. The terminator written after the copy
-		/// needs one byte beyond newlen.
+		/// A negative slen means copy from offset up to the first 0 byte. The terminator written
+		/// after the copy needs one byte beyond newlen, so the buffer grows when newlen reaches
+		/// spaceAvl.
 		/// </summary>
 		public byte[] Append(byte[] str, int offset, int slen)
 		{
 			int i;
 
 			if (slen < 0)
-				slen = strlen(str);
+				slen = strlen(str) - offset;
 
 			int newlen = length + slen;
 			
 			// Growth doubles the needed size, so repeated appends copy the old bytes only a
 			// logarithmic number of times.
-			if (newlen > spaceAvl) {
+			if (newlen >= spaceAvl) {
 				spaceAvl = newlen * 2;
 				byte[] newBuff = new byte[spaceAvl];
 				for (i=0; i < length; i++)
@@ -113,7 +114,7 @@ namespace BralaNex
 		public byte[] Append(byte b) {
 			int newlen = length + 1;
 
-			if (newlen > spaceAvl) {
+			if (newlen >= spaceAvl) {
 				spaceAvl = newlen * 2;
 				byte[] newBuff = new byte[spaceAvl];
 				for (int i=0; i < length; i++)

@@ -120,6 +120,19 @@ internal class dmh_binmsg
 }
 
 
+/// <summary>
+/// Registration flags for when(): each is a bit of its own, and WM_NORMAL (0) is a text Whennext.
+/// </summary>
+[System.Flags]
+internal enum wmflags
+{
+	WM_NORMAL = 0,
+	WM_EVERY = 1,
+	WM_BINARY = 2,
+	WM_CLIENTDATA = 4,
+	WM_ONCE = 8
+}
+
 internal class whenmsg_rec
 {
 	internal int flags;
