@@ -233,9 +233,8 @@ namespace BralaNex
 				c.reported = Int32.Parse( w[2] );
 				deliver();
 			} else if ( w.Length == 2  &&  w[0] == "mh_clientunreceive" ) {
-				List<string> keep = new List<string>( c.boxes );
-				keep.RemoveAll( b => Array.IndexOf( lists.ListSplit( w[1] ), b ) >= 0 );
-				c.boxes = keep.ToArray();
+				string[] gone = lists.ListSplit( w[1] );
+				c.boxes = Array.FindAll( c.boxes, b => Array.IndexOf( gone, b ) < 0 );
 			} else if ( w.Length == 2  &&  w[0] == "mh_box_flush" ) {
 				mailbox_rec m;
 				if ( boxes.TryGetValue( w[1], out m ) ) {
