@@ -99,7 +99,6 @@ namespace BralaNex
 				lock ( this ) {
 					c.id = ++ids;
 					clients.Add( c );
-					c.so.Send( latin1.GetBytes( "Connection accepted\n" ) );
 				}
 				new Thread( () => read_loop( c ) ) { IsBackground = true }.Start();
 			}
@@ -108,13 +107,17 @@ namespace BralaNex
 		private void read_loop( client_rec c ) {
 			byte[] hdr = new byte[8];
 			try {
+				c.so.Send( latin1.GetBytes( "Connection accepted\n" ) );
 				while ( read_exact( c.so, hdr ) ) {
 					if ( hdr[0] != 0x6f  ||  hdr[1] != 0xee  ||  hdr[2] != 0xdd  ||  hdr[3] != 0xcc ) {
 						break;
 					}
 					int len = (hdr[4] << 24) | (hdr[5] << 16) | (hdr[6] << 8) | hdr[7];
+					if ( len < 10 ) {
+						break;
+					}
 					byte[] body = new byte[len - 8];
-					if ( len < 10  ||  ! read_exact( c.so, body ) ) {
+					if ( ! read_exact( c.so, body ) ) {
 						break;
 					}
 					lock ( this ) {
