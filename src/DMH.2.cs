@@ -383,6 +383,7 @@ namespace BralaNex {
 	// Cancel all timed Whenmsgs waits
 	//
 	  DString abort_list = new DString();
+	  Hashtable woken = new Hashtable();
 	  lock ( whenmsgs.SyncRoot ) {
 	     string box;
 	     whenmsg_rec whenmsg;
@@ -404,14 +405,7 @@ namespace BralaNex {
 		       if ( ( m_Tracebits & Tracebit.TRACE_LOGIC ) != 0 ) {
 		         TTrace( "Aborting timed receive for box " + box );
 		       }
-		       if ( dataType == type_txtmsg ) {
-			 // The receiver is called directly, with TIMEOUT as the message, so the blocked
-			 // TimedReceive wakes at once. The binary variant passes null, which its waiter also
-			 // reads as a timeout.
-			 timed_receiver( this, box, null, TIMEOUT, whenmsg.ClientData );
-		       } else {
-			 timed_binreceiver( this, box, null, null, whenmsg.ClientData );
-		       }
+		       woken[ box ] = whenmsg.ClientData;
 		     }
 		   }
 	     }
@@ -423,6 +417,20 @@ namespace BralaNex {
 		 whenmsgs.Remove( box );
 	     }
           } // lock
+	//
+	// Wake the waiters once whenmsgs is unlocked: a TimedReceive that is still registering holds
+	// its own lock while it waits for whenmsgs.
+	//
+	  foreach ( DictionaryEntry w in woken ) {
+	    if ( w.Value.GetType() == type_txtmsg ) {
+	      // The receiver is called directly, with TIMEOUT as the message, so the blocked
+	      // TimedReceive wakes at once. The binary variant passes null, which its waiter also
+	      // reads as a timeout.
+	      timed_receiver( this, (string) w.Key, null, TIMEOUT, w.Value );
+	    } else {
+	      timed_binreceiver( this, (string) w.Key, null, null, w.Value );
+	    }
+	  }
 	//
 	// Cancel the DMH Server SIDE whenever for these boxnames
 	// Note that we DON'T cancel the whenever if we're doing a synchronous
@@ -445,9 +453,9 @@ namespace BralaNex {
 	private byte[] bin2utf8( byte[] data, int msglen, int offset ) {
 	  int i = 0;
 	  int j = 0;
-	  int datalen = data.Length;
-          // msglen selects a prefix only when it is non-negative and shorter than the array.
-          // Otherwise the whole array is used, counted from offset.
+	  int datalen = data.Length - offset;
+          // msglen selects a prefix only when it is non-negative and shorter than what follows
+          // offset. Otherwise the rest of the array from offset is used.
           if ( msglen >= 0  &&  msglen < datalen ) {
 	    datalen = msglen;	// use the explicit msglen instead
 	  }
@@ -1072,8 +1080,11 @@ namespace BralaNex {
 	  }
 	//
 	// BLOCK UNTIL SENDER IS DONE
+	// Not on the sender itself (a send error it reported): only it empties the queue.
 	//
-	  SendFlush();
+	  if ( Thread.CurrentThread != sender ) {
+	    SendFlush();
+	  }
 	// no need to get sender to exit, we took care of that
 	// already with the 'dp_CloseRPCFile'.
 	//
@@ -1330,7 +1341,7 @@ string  DoXact( string destinationMailbox,
 	  if ( namelen > 0   &&   port == namelen) {
 	    return Int32.Parse( groupname );
 	  } else {
-	    for (i = 0;  i < namelen;  i++ ) {
+	    for (i = port = 0;  i < namelen;  i++ ) {
 	      cur = namebuffer[i];
 	      port += cur;
 	    }
@@ -1610,6 +1621,8 @@ string  DoXact( string destinationMailbox,
 		      if ( i < hostaddrs.Length - 1 ) {
 		        continue;
 		      }
+		      fd.Close();
+		      fd = null;
 		      m_state = STATE_IDLE;
 		      if ( ret != "" ) {
 			return "Could not connect to DMH Server.  Exception: " + ret;
@@ -1838,7 +1851,7 @@ string  DoXact( string destinationMailbox,
 	    // space. count then covers the whole run.
 	    do {
 	      p++;
-	      if ( list[p] != ' '  &&  list[p] != '\t' ) {
+	      if ( p >= limit  ||  ( list[p] != ' '  &&  list[p] != '\t' ) ) {
 		break;
 	      }
 	    } while ( p < limit );
@@ -2243,7 +2256,7 @@ string  DoXact( string destinationMailbox,
 	  case '\n':
 	    do {
 	      p++;
-	      if ( list[p] != ' '  &&  list[p] != '\t' ) {
+	      if ( p >= limit  ||  ( list[p] != ' '  &&  list[p] != '\t' ) ) {
 		break;
 	      }
 	    } while ( p < limit );
@@ -2708,7 +2721,8 @@ string  DoXact( string destinationMailbox,
 	    if ( ( m_Tracebits & (Tracebit.TRACE_READS  | Tracebit.TRACE_LOGIC)) != 0 ) {
 	      TTrace("Data read: have=" + mh_buf_have + " want=" + (datalen - mh_buf_have) + " got=" + rc );
 	    }
-	    if ( rc < 0 ) {
+	    // Receive returns 0, never less, when the server closes the connection partway through.
+	    if ( rc <= 0 ) {
 	      {
 	        ErrorEventArgs ae = new ErrorEventArgs( 50004, "DMH protocol error - read error" );
 	        ErrorFilter( ae );

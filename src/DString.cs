@@ -152,10 +152,10 @@ namespace BralaNex
 			int protect = scan[0];
 			colonScan = scan[1];
 
-			// colonScan is the worst-case converted size from ScanElement, so the escaping pass
-			// below never indexes past the array.
+			// colonScan is the worst-case converted size from ScanElement and the 1 is the space, so
+			// the buffer grows when the terminator would not fit.
 			lenNeeded = colonScan + length + 1;
-			if (lenNeeded > spaceAvl) {
+			if (lenNeeded >= spaceAvl) {
 				spaceAvl = lenNeeded * 2;
 				byte[] newBuff = new byte[spaceAvl];
 				for (i=0; i < length; i++)

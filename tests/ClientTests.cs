@@ -3,6 +3,7 @@ using System.Collections.Concurrent;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
+using System.Threading;
 using System.Threading.Tasks;
 using Xunit;
 
@@ -126,6 +127,8 @@ namespace BralaNex.Tests
 			Assert.Equal( new byte[] { 252, 253, 254, 255 }, e.data );
 			Assert.Equal( "R", e.replyMailbox );
 			Assert.Equal( new byte[] { 0, 1, 2 }, Harness.next( got ).data );
+			b.BinarySend( "BIN", all, -1, 253 );
+			Assert.Equal( new byte[] { 253, 254, 255 }, Harness.next( got ).data );
 		}
 
 		[Fact]
@@ -176,6 +179,20 @@ namespace BralaNex.Tests
 			Assert.True( Task.WaitAll( new Task[] { xact, bin }, 5000 ) );
 			Assert.Equal( "TIMEOUT", xact.Result );
 			Assert.Null( bin.Result );
+			// Abort while a TimedReceive has registered its box but not yet told the server.
+			ManualResetEventSlim aborting = new ManualResetEventSlim();
+			a.Trace += ( s, e ) => {
+				if ( e.text == "whenmsg RACE new registration" ) {
+					Task.Run( () => a.Abort() );
+					aborting.Wait( 5000 );
+				} else if ( e.text == "Aborting timed receive for box RACE" ) {
+					aborting.Set();
+				}
+			};
+			a.Tracebits = DmhClient.Tracebit.TRACE_LOGIC;
+			Task<string> race = Task.Run( () => a.TimedReceive( "RACE", 30 ) );
+			Assert.True( race.Wait( 5000 ) );
+			Assert.Equal( "TIMEOUT", race.Result );
 		}
 
 		[Fact]

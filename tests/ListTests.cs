@@ -50,12 +50,17 @@ namespace BralaNex.Tests
 				b.Append( (byte) 'b' );
 			}
 			Assert.Equal( new string( 'b', 200 ), b.ToString() );
+			DString e = new DString( 4 );
+			e.Append( "ab" );
+			e.AppendElement( "" );
+			Assert.Equal( "ab {}", e.ToString() );
 		}
 
 		[Fact]
 		public void GroupnamePort_and_hostname() {
 			Assert.Equal( 6000, d.GroupnamePort( "6000" ) );
 			Assert.Equal( 5328, d.GroupnamePort( "mbx" ) );
+			Assert.Equal( 5001 + 'a' + '1', d.GroupnamePort( "a1" ) );
 			Assert.Equal( Dns.GetHostName(), d.hostname() );
 		}
 	}

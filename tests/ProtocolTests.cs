@@ -3,6 +3,7 @@ using System.Collections.Concurrent;
 using System.Net;
 using System.Net.Sockets;
 using System.Text;
+using System.Threading;
 using System.Threading.Tasks;
 using Xunit;
 
@@ -80,6 +81,32 @@ namespace BralaNex.Tests
 				Assert.Equal( "error 10058", Harness.next( seen ) );
 				Assert.Equal( "disconnected", Harness.next( seen ) );
 				so.Close();
+				so = accept( l, c );
+				so.Send( new byte[] { 0x6f, 0xee, 0xdd, 0xcc, 0, 0, 0, 20, (byte) 'd', (byte) ' ' } );
+				so.Close();
+				Assert.Equal( "error 50004", Harness.next( seen ) );
+				Assert.Equal( "disconnected", Harness.next( seen ) );
+				// A send error while more packets wait in the queue still ends in Disconnected.
+				so = accept( l, c );
+				ManualResetEventSlim queued = new ManualResetEventSlim(), reset = new ManualResetEventSlim(),
+					failed = new ManualResetEventSlim();
+				c.Trace += ( s, e ) => { if ( e.text == "packet send completed" ) reset.Wait( 5000 ); };
+				c.Shutdown += ( s, e ) => {
+					for ( int i = 0;  i < 5;  i++ ) {
+						c.Send( "BYE", "x" );
+					}
+					queued.Set();
+					failed.Wait( 5000 );
+				};
+				c.Error += ( s, e ) => failed.Set();
+				write( so, 'd', "after 1 exit" );
+				Assert.True( queued.Wait( 5000 ) );
+				so.LingerState = new LingerOption( true, 0 );
+				so.Close();
+				Thread.Sleep( 200 );
+				reset.Set();
+				Assert.StartsWith( "error ", Harness.next( seen ) );
+				Assert.Equal( "disconnected", Harness.next( seen ) );
 			}
 			finally {
 				c.Dispose();
