@@ -86,7 +86,9 @@ namespace BralaNex.Tests
 				so.Close();
 				Assert.Equal( "error 50004", Harness.next( seen ) );
 				Assert.Equal( "disconnected", Harness.next( seen ) );
-				// A send error while more packets wait in the queue still ends in Disconnected.
+				// A send error while more packets wait in the queue still ends in Disconnected. The sender
+				// is held after its first packet and the listener in the Shutdown handler, so the reset
+				// reaches the sender first.
 				so = accept( l, c );
 				ManualResetEventSlim queued = new ManualResetEventSlim(), reset = new ManualResetEventSlim(),
 					failed = new ManualResetEventSlim();
