@@ -13,7 +13,7 @@ namespace BralaNex {
     ///   ClientID is assigned by the DMH Server.  It cannot be changed by the user
     /// </summary>
     public class DmhClient : Component {
-        private const uint DMH_MAGIC = 2881535727u;
+        private const uint DMH_MAGIC = 0xABC0BEEF;
         private const int DONT_USE_BRACES = 1;
         private const int USE_BRACES = 2;
         private const int BRACES_UNMATCHED = 4;
@@ -178,7 +178,7 @@ namespace BralaNex {
 	/// <summary>
 	///   Tracing is enabled if m_Tracebits is non-zero
 	/// </summary>
-	private Tracebit m_Tracebits = (Tracebit) 0;
+	private Tracebit m_Tracebits = 0;
 	[Category( "Behavior" ), Description( "control of diagnostic trace data" ),
 	 Browsable( true ), DefaultValue( 0 )]
 	public Tracebit Tracebits {
@@ -303,8 +303,8 @@ namespace BralaNex {
 	    server_dmh_version = 0;
 	    threadct = 0;
 	    threadct_cv = new condition_var();
-	    type_binmsg = new dmh_binmsg().GetType();
-	    type_txtmsg = new dmh_msg().GetType();
+	    type_binmsg = typeof( dmh_binmsg );
+	    type_txtmsg = typeof( dmh_msg );
 	    whenmsgs = new Hashtable();
 	    whenmsg_again = new System.Collections.Specialized.ListDictionary();
             utf8encoding = new UTF8Encoding(false);
@@ -2742,7 +2742,7 @@ string  DoXact( string destinationMailbox,
 	private void packet_write( byte ch, DString msg ) {
 	  // The header is 10 bytes: the 4-byte prefix, the 4-byte length, the command character and a
 	  // space. The 'd' here is a placeholder that hdr[8] overwrites.
-	  byte[] hdr = { 0x6f,(byte) 0xee,(byte) 0xdd,(byte) 0xcc,0,0,0,0,(byte) 'd',(byte) ' '};
+	  byte[] hdr = { 0x6f,0xee,0xdd,0xcc,0,0,0,0,(byte) 'd',(byte) ' '};
 	  uint outlen;
 	  int msglen = msg.Length();
           // The length counts the whole 10-byte header. For example, a 5-byte command is sent with
@@ -2780,7 +2780,7 @@ string  DoXact( string destinationMailbox,
 	///   Create a Tcl list of boxes to receive messages on
 	/// </summary>
 	private void receive_list() {
-	  whenmsg_rec whenmsg = new whenmsg_rec();
+	  whenmsg_rec whenmsg;
 	  Type wm_objtype;
 	  lock ( whenmsgs.SyncRoot ) {
 	      // Timed-receive boxes are listed first, then every other registered box.
