@@ -137,8 +137,8 @@ namespace BralaNex {
 		get { return m_RemoteGroup; }
 		set {
 			// Char.IsLetterOrDigit accepts non-ASCII letters and digits as well as ASCII ones.
-			for ( int i = value.Length, j = 0;  j < i;  j++ ) {
-				if ( ! Char.IsLetterOrDigit(value[j])  &&  value[j] != '_' ) {
+			for ( int len = value.Length, i = 0;  i < len;  i++ ) {
+				if ( ! Char.IsLetterOrDigit(value[i])  &&  value[i] != '_' ) {
 				    throw new ArgumentOutOfRangeException("RemoteGroup", value,"Group name is restricted to ANSI alphabet, digits or _");
 				}
 			}
@@ -708,17 +708,17 @@ namespace BralaNex {
 	// treat as an error.
 	//
 	  string reply;
-	  bool dir_type;
-	  // An absent or null-like reply mailbox gets a private generated name. dir_type records that
+	  bool own_reply;
+	  // An absent or null-like reply mailbox gets a private generated name. own_reply records that
 	  // this call owns that box and must close it afterwards.
 	  if ( replyMailbox == null  ||  boxname_is_null( replyMailbox ) ) {
-	    dir_type = true;
+	    own_reply = true;
 	    lock ( this ) {
 	      idcounter++;
 	      reply = idroot + idcounter;
 	    }
 	  } else {
-	    dir_type = false;
+	    own_reply = false;
 	    whenmsg_rec whenmsg;
 	    lock ( whenmsgs.SyncRoot ) {
 	      whenmsg = (whenmsg_rec) whenmsgs[ replyMailbox ];
@@ -771,7 +771,7 @@ namespace BralaNex {
 	//
 	  byte[] result = timed_binreceive( reply, timeoutSeconds );
 	  if ( result == null ) {
-	    if ( dir_type ) {
+	    if ( own_reply ) {
 	      // On timeout, the generated box is also handed to server-side cleanup. A late reply then
 	      // does not stay there.
 	      cleanupMailbox( reply );
@@ -780,7 +780,7 @@ namespace BralaNex {
 	//
 	// CLEAN UP
 	//
-	  if ( dir_type ) {
+	  if ( own_reply ) {
 	    CloseMailbox( reply );
 	  }
 	  return result;
@@ -891,14 +891,14 @@ namespace BralaNex {
 	  if ((errmsg = connection_check()) != null ) {
 	    return errmsg;
 	  }
-	  DString abort_list = new DString();
-	  abort_list.Append("mh_clientunreceive ");
-	  abort_list.Append(mailbox);
-	  abort_list.Append(" ; mh_box_flush ");
-	  abort_list.Append(mailbox);
-	  abort_list.Append(" ; mbx close ");
-	  abort_list.Append(mailbox);
-          RDO(abort_list);
+	  DString cmd = new DString();
+	  cmd.Append("mh_clientunreceive ");
+	  cmd.Append(mailbox);
+	  cmd.Append(" ; mh_box_flush ");
+	  cmd.Append(mailbox);
+	  cmd.Append(" ; mbx close ");
+	  cmd.Append(mailbox);
+          RDO(cmd);
 	  return null;
       }
 	/*
@@ -1205,15 +1205,15 @@ string  DoXact( string destinationMailbox,
 	// treat as an error.
 	//
 	  string reply;
-	  bool dir_type;
+	  bool own_reply;
 	  if ( replyMailbox == null  ||  boxname_is_null( replyMailbox ) ) {
-	    dir_type = true;
+	    own_reply = true;
 	    lock ( this ) {
 	      idcounter++;
 	      reply = idroot + idcounter;
 	    }
 	  } else {
-	    dir_type = false;
+	    own_reply = false;
 	    whenmsg_rec whenmsg;
 	    lock ( whenmsgs.SyncRoot ) {
 	      whenmsg = (whenmsg_rec) whenmsgs[ replyMailbox ];
@@ -1268,14 +1268,14 @@ string  DoXact( string destinationMailbox,
 	  string result = timed_receive( reply, timeoutSeconds );
 	  // A reply whose text is exactly "TIMEOUT" cannot be told apart from a real timeout.
 	  if ( result == TIMEOUT ) {
-	    if ( dir_type ) {
+	    if ( own_reply ) {
 	      cleanupMailbox( reply );
 	    }
 	  }
 	//
 	// CLEAN UP
 	//
-	  if ( dir_type ) {
+	  if ( own_reply ) {
 	    CloseMailbox( reply );
 	  }
 	  return result;
@@ -1546,8 +1546,8 @@ string  DoXact( string destinationMailbox,
       	      if ( groupname == null  ||  groupname.Length == 0 ) {
 		  groupname = "mbx";
 	      }
-	      for ( i = groupname.Length,  len = 0;  len < i;  len++ ) {
-		if ( ! Char.IsLetterOrDigit( groupname[len] ) &&  groupname[len] != '_' ) {
+	      for ( len = groupname.Length,  i = 0;  i < len;  i++ ) {
+		if ( ! Char.IsLetterOrDigit( groupname[i] ) &&  groupname[i] != '_' ) {
 		  m_state = STATE_IDLE;
 		  return "Group name is restricted to ANSI alphabet, digits or _";
 		}
