@@ -724,22 +724,16 @@ namespace BralaNex {
 	      whenmsg = (whenmsg_rec) whenmsgs[ replyMailbox ];
 	    }
 	    if ( whenmsg != null ) {
-	      {
-		ErrorEventArgs e = new ErrorEventArgs( 50005,
+	      OnError( new ErrorEventArgs( 50005,
 			  "replyMailbox " +  replyMailbox +
-			  " is already in use for a receiving method" );
-		OnError( e );
-	      }
+			  " is already in use for a receiving method" ) );
 	      return null;
 	    }
 	    // A caller-supplied reply box is flushed first, so a stale message already in it is not
 	    // taken as this transaction's reply.
 	    if ( Flush( replyMailbox ) != null ) {
-	      {
-		ErrorEventArgs e = new ErrorEventArgs( 50007,
-			"binXact() flush failed" );
-		OnError( e );
-	      }
+	      OnError( new ErrorEventArgs( 50007,
+			"binXact() flush failed" ) );
 	      return null;
 	    }
 	    reply = replyMailbox;
@@ -759,10 +753,7 @@ namespace BralaNex {
 	  byte[] utf8_msg = bin2utf8( binaryMessage, msglen, offset );
 	  string err = sendb( destinationMailbox,  utf8_msg, reply );
 	  if ( err != null ) {
-	    {
-	      ErrorEventArgs e = new ErrorEventArgs( 5006, "binXact() send failed");
-	      OnError( e );
-	    }
+	    OnError( new ErrorEventArgs( 5006, "binXact() send failed") );
 	    return null;
 	  }
 
@@ -1219,20 +1210,14 @@ string  DoXact( string destinationMailbox,
 	      whenmsg = (whenmsg_rec) whenmsgs[ replyMailbox ];
 	    }
 	    if ( whenmsg != null ) {
-	      {
-		ErrorEventArgs e = new ErrorEventArgs( 50005,
+	      OnError( new ErrorEventArgs( 50005,
 			  "replyMailbox " +  replyMailbox +
-			  " is already in use for a receiving method" );
-		OnError( e );
-	      }
+			  " is already in use for a receiving method" ) );
 	      return TIMEOUT;
 	    }
 	    if ( Flush( replyMailbox ) != null ) {
-	      {
-		ErrorEventArgs e = new ErrorEventArgs( 50007,
-			"DoXact() flush failed" );
-		OnError( e );
-	      }
+	      OnError( new ErrorEventArgs( 50007,
+			"DoXact() flush failed" ) );
 	      return TIMEOUT;
 	    }
 	    reply = replyMailbox;
@@ -1255,10 +1240,7 @@ string  DoXact( string destinationMailbox,
 	//
 	  string err = Send( destinationMailbox, message, reply );
 	  if ( err != null ) {
-	    {
-	      ErrorEventArgs e = new ErrorEventArgs( 5006, "DoXact() send failed");
-	      OnError( e );
-	    }
+	    OnError( new ErrorEventArgs( 5006, "DoXact() send failed") );
 	    return TIMEOUT;
 	  }
 
@@ -2723,10 +2705,7 @@ string  DoXact( string destinationMailbox,
 	    }
 	    // Receive returns 0, never less, when the server closes the connection partway through.
 	    if ( rc <= 0 ) {
-	      {
-	        ErrorEventArgs ae = new ErrorEventArgs( 50004, "DMH protocol error - read error" );
-	        ErrorFilter( ae );
-	      }
+	      ErrorFilter( new ErrorEventArgs( 50004, "DMH protocol error - read error" ) );
 	      return -1;
 	    }
 	    mh_buf_have += rc;
