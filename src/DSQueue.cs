@@ -72,14 +72,12 @@ namespace BralaNex
         /// </summary>
         /// <returns>Always 0.</returns>
 		public int wait_empty() {
-			int ret = 0;
-
 			cv.setlock();
 			while (last != null) {
 				cv.wait();
 			}
 			cv.unlock();
-			return ret;
+			return 0;
 		}
 
 		public void interrupt() {

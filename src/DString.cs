@@ -145,16 +145,16 @@ namespace BralaNex
 		public byte[] AppendElement(byte[] str)
 		{
 			int lenNeeded;
-			int colonScan;
+			int maxSize;
 			int i;
 			int slen = strlen(str);
 			int[] scan = ScanElement(str, slen);
 			int protect = scan[0];
-			colonScan = scan[1];
+			maxSize = scan[1];
 
-			// colonScan is the worst-case converted size from ScanElement and the 1 is the space, so
+			// maxSize is the worst-case converted size from ScanElement and the 1 is the space, so
 			// the buffer grows when the terminator would not fit.
-			lenNeeded = colonScan + length + 1;
+			lenNeeded = maxSize + length + 1;
 			if (lenNeeded >= spaceAvl) {
 				spaceAvl = lenNeeded * 2;
 				byte[] newBuff = new byte[spaceAvl];
@@ -178,7 +178,7 @@ namespace BralaNex
 			int end;
 
 			char c;
-			int length1;
+			int i;
 
 			if (slen == 0) {
 				buff[length++] = (byte) '{';
@@ -189,8 +189,8 @@ namespace BralaNex
 			end = slen;
 			if ((flags & USE_BRACES) != 0 && (flags & DONT_USE_BRACES) == 0) { 
 				buff[length++] = (byte) '{';
-				for (length1 = 0; length1 < slen; length1++)
-					buff[length+length1] = e[length1];
+				for (i = 0; i < slen; i++)
+					buff[length+i] = e[i];
 				length += slen;
 				buff[length++] = (byte) '}';
 			} else {
@@ -271,7 +271,7 @@ namespace BralaNex
 				return false;
 			i = length - 1;
 			c = (char)buff[i];
-			if (c == (byte)'{') {
+			if (c == '{') {
 				do {
 					if (i == 0)
 						return false;
@@ -294,27 +294,27 @@ namespace BralaNex
    */
 		public static int[] ScanElement(byte[] e, int length)
 		{
-			int p = 0;
-			int startOfWord = 0;
+			int flags = 0;
+			int i = 0;
 			int brace_depth = 0;
 			int lim = length;
-			int risky_ending = (startOfWord != lim) ? 2 : 1;
+			int risky_ending = (i != lim) ? 2 : 1;
 			char c;
 			int[] answer = new int[2];
 
-			if (startOfWord == lim) {
+			if (i == lim) {
 				answer[0] = USE_BRACES;
 				answer[1] = USE_BRACES;
 				return answer;
 			}
 
-			c = (char) e[startOfWord];
+			c = (char) e[i];
 			if (c == '{' || c == '"') {
-				p |= USE_BRACES;
+				flags |= USE_BRACES;
 			}
            
-			while (startOfWord != lim) {
-				c = (char) e[startOfWord];
+			while (i != lim) {
+				c = (char) e[i];
 				switch (c) {
 					case ' ':
 					case '$':
@@ -323,7 +323,7 @@ namespace BralaNex
 					case '\r':
 					case '\t':
 					case '\u000B':
-						p |= USE_BRACES;
+						flags |= USE_BRACES;
 						break;
 					case '{':
 						brace_depth++;
@@ -331,35 +331,35 @@ namespace BralaNex
 					case '}':
 						brace_depth--;
 						if (brace_depth < 0) {
-							p |= DONT_USE_BRACES|BRACES_UNMATCHED;
+							flags |= DONT_USE_BRACES|BRACES_UNMATCHED;
 						}
 						break;
 					case ';':
 					case '[':
-						p |= USE_BRACES;
+						flags |= USE_BRACES;
 						break;
 					case '|':
 						break;
 					case '\\':
 						// A trailing backslash, or one before a newline, cannot sit inside braces,
 						// so escaping is forced and earlier flags are dropped.
-						if (((startOfWord+1) == lim) || (e[startOfWord+1] == (byte)'\n')) {
-							p = DONT_USE_BRACES|BRACES_UNMATCHED;
+						if (((i+1) == lim) || (e[i+1] == '\n')) {
+							flags = DONT_USE_BRACES|BRACES_UNMATCHED;
 						} else {
 							// Skips the escaped byte so it is not scanned as a brace or separator.
-							startOfWord++;
-							p |= USE_BRACES;
+							i++;
+							flags |= USE_BRACES;
 						}
 						break;
 				}
-				startOfWord++;
+				i++;
 			}
 			// Unbalanced braces force escaping, because a braced form would not parse back.
 			if (brace_depth != 0) {
-				p = DONT_USE_BRACES|BRACES_UNMATCHED;
+				flags = DONT_USE_BRACES|BRACES_UNMATCHED;
 			}
-			answer[0] = p;
-			answer[1] = 2*startOfWord + risky_ending;
+			answer[0] = flags;
+			answer[1] = 2*i + risky_ending;
 			return answer;
 		}
 
@@ -376,10 +376,10 @@ namespace BralaNex
 				len = 0;
 			if (len > length) {
 				spaceAvl = len + 1;
-				byte[] richBuff = new byte[spaceAvl];
+				byte[] newBuff = new byte[spaceAvl];
 				for (i=0; i < length; i++)
-					richBuff[i] = buff[i];
-				buff = richBuff;
+					newBuff[i] = buff[i];
+				buff = newBuff;
 			}
 			length = len;
 			buff[length] = 0;
