@@ -10,7 +10,7 @@ using Xunit;
 namespace BralaNex.Tests
 {
 	/// <summary>
-	///		The jobs of DmhClient against the stand-in server, and the rules they rest on.
+	///		What DmhClient does against the stand-in server, and the rules it rests on.
 	/// </summary>
 	public sealed class ClientTests : IDisposable
 	{
